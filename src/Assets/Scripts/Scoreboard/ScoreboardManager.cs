@@ -156,6 +156,7 @@ public class ScoreboardManager : MonoBehaviour
                 var totalByPlayer = new Dictionary<string, int>();
                 var nameByPlayer = new Dictionary<string, string>();
                 var bestLieByPlayer = new Dictionary<string, string>();
+                int latestRound = statsData.Max(s => s.round_number);
                 
                 foreach (var stats in statsData)
                 {
@@ -171,7 +172,7 @@ public class ScoreboardManager : MonoBehaviour
                             if (!totalByPlayer.ContainsKey(playerName))
                                 totalByPlayer[playerName] = 0;
                             
-                            totalByPlayer[playerName] += p.total_score;
+                            if (stats.round_number == latestRound) totalByPlayer[playerName] = p.total_score;
                             
                             if (p.lie_votes > 0 && !string.IsNullOrEmpty(p.best_lie) && p.best_lie != "(нет ответа)")
                             {

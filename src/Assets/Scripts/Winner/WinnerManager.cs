@@ -167,6 +167,7 @@ public class WinnerManager : MonoBehaviour
                 if (statsData != null && statsData.Count > 0)
                 {
                     Dictionary<string, int> playerTotalScores = new Dictionary<string, int>();
+                    int latestRound = statsData.Max(s => s.round_number);
                     
                     foreach (var round in statsData)
                     {
@@ -180,7 +181,7 @@ public class WinnerManager : MonoBehaviour
                                 {
                                     playerTotalScores[playerName] = 0;
                                 }
-                                playerTotalScores[playerName] += player.total_score;
+                                if (round.round_number == latestRound) playerTotalScores[playerName] = player.total_score;
                             }
                         }
                     }
