@@ -157,6 +157,7 @@ public static class GameScenes
             m.authorBadgePrefab = authorBadge;
             m.voterBadgePrefab = voterBadge;
             m.voiceBank = voiceBank;
+            m.supabaseClient = SupabaseClient.Instance;
         });
         ResetTab(canvas);
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -81,6 +82,20 @@ public sealed class GameHarness : IDisposable
             }
             clock.Restart();
         }
+    }
+
+    /// <summary>Runs a coroutine on the host (the SupabaseClient by default) to its end.</summary>
+    public void RunCoroutine(IEnumerator routine, MonoBehaviour host = null)
+    {
+        bool done = false;
+        (host ?? SupabaseClient.Instance).StartCoroutine(Then(routine, () => done = true));
+        RunUntil(() => done, 30f, "корутина");
+    }
+
+    private static IEnumerator Then(IEnumerator routine, Action then)
+    {
+        yield return routine;
+        then();
     }
 
     public void RunFor(float gameSeconds)

@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using Xunit;
@@ -7,20 +6,6 @@ using Xunit;
 // SupabaseClient against the Supabase stand-in, each call as the scenes make it
 public class SupabaseClientTests
 {
-    private static void Run(GameHarness game, IEnumerator call)
-    {
-        Coroutine co = SupabaseClient.Instance.StartCoroutine(call);
-        bool done = false;
-        SupabaseClient.Instance.StartCoroutine(Await(co, () => done = true));
-        game.RunUntil(() => done, 30f, "запрос");
-    }
-
-    private static IEnumerator Await(Coroutine co, Action then)
-    {
-        yield return co;
-        then();
-    }
-
     [Fact]
     public void GetReadsTypedRowsMatchingTheFilter()
     {
@@ -31,8 +16,8 @@ public class SupabaseClientTests
 
         List<PlayerDataSupabase> players = null;
         List<RoundStatsData> stats = null;
-        Run(game, SupabaseClient.Instance.Get<PlayerDataSupabase>("players", rows => players = rows, Assert.Fail, "room_id=eq.ROOM"));
-        Run(game, SupabaseClient.Instance.Get<RoundStatsData>("round_stats", rows => stats = rows, Assert.Fail, "room_id=eq.ROOM"));
+        game.RunCoroutine(SupabaseClient.Instance.Get<PlayerDataSupabase>("players", rows => players = rows, Assert.Fail, "room_id=eq.ROOM"));
+        game.RunCoroutine(SupabaseClient.Instance.Get<RoundStatsData>("round_stats", rows => stats = rows, Assert.Fail, "room_id=eq.ROOM"));
 
         PlayerDataSupabase anya = Assert.Single(players);
         Assert.Equal(("p1", "Аня", true, 30), (anya.id, anya.name, anya.is_host, anya.score));
@@ -48,7 +33,7 @@ public class SupabaseClientTests
         game.Post("rounds", "{\"room_id\":\"ROOM\",\"round_number\":1,\"sub_round_number\":1}");
 
         string response = null;
-        Run(game, SupabaseClient.Instance.Insert("rounds", "{\"room_id\":\"ROOM\",\"round_number\":1,\"sub_round_number\":2}", r => response = r, Assert.Fail));
+        game.RunCoroutine(SupabaseClient.Instance.Insert("rounds", "{\"room_id\":\"ROOM\",\"round_number\":1,\"sub_round_number\":2}", r => response = r, Assert.Fail));
 
         Assert.Contains("\"id\":2", response);
         Assert.Equal(2, (int)game.Rows("rounds", "sub_round_number=eq.2")[0]["id"]);
@@ -61,7 +46,7 @@ public class SupabaseClientTests
         game.Post("rooms", "{\"id\":\"ROOM\",\"game_state\":\"lobby\",\"current_round\":0}");
 
         bool patched = false;
-        Run(game, SupabaseClient.Instance.Patch("rooms", "ROOM", "{ \"game_state\": \"round1_1\" }", _ => patched = true, Assert.Fail));
+        game.RunCoroutine(SupabaseClient.Instance.Patch("rooms", "ROOM", "{ \"game_state\": \"round1_1\" }", _ => patched = true, Assert.Fail));
 
         Assert.True(patched);
         var room = game.Rows("rooms", "id=eq.ROOM")[0];
@@ -78,8 +63,8 @@ public class SupabaseClientTests
         game.Post("answers", "{\"round_id\":8,\"player_id\":\"p1\"}");
 
         int done = 0;
-        Run(game, SupabaseClient.Instance.Delete("rooms", "AAAA", () => done++, Assert.Fail));
-        Run(game, SupabaseClient.Instance.DeleteWhere("answers", "round_id=eq.7", () => done++, Assert.Fail));
+        game.RunCoroutine(SupabaseClient.Instance.Delete("rooms", "AAAA", () => done++, Assert.Fail));
+        game.RunCoroutine(SupabaseClient.Instance.DeleteWhere("answers", "round_id=eq.7", () => done++, Assert.Fail));
 
         Assert.Equal(2, done);
         Assert.Equal("BBBB", (string)Assert.Single(game.Rows("rooms"))["id"]);
@@ -92,14 +77,14 @@ public class SupabaseClientTests
         using (var game = new GameHarness())
         {
             string error = null;
-            Run(game, SupabaseClient.Instance.Insert("rooms", "не json", _ => Assert.Fail("успех"), e => error = e));
+            game.RunCoroutine(SupabaseClient.Instance.Insert("rooms", "не json", _ => Assert.Fail("успех"), e => error = e));
             Assert.Contains("400", error);
         }
 
         using (var offline = new GameHarness(withServer: false))
         {
             string error = null;
-            Run(offline, SupabaseClient.Instance.Get<RoomData>("rooms", _ => Assert.Fail("успех"), e => error = e, "id=eq.ROOM"));
+            offline.RunCoroutine(SupabaseClient.Instance.Get<RoomData>("rooms", _ => Assert.Fail("успех"), e => error = e, "id=eq.ROOM"));
             Assert.NotNull(error);
         }
     }
