@@ -48,8 +48,6 @@ namespace UnityEngine
             return copy.GetComponent(original.GetType()) as T;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
-
         internal Object ShallowCopy() => (Object)MemberwiseClone();
     }
 
@@ -64,8 +62,6 @@ namespace UnityEngine
         public bool activeSelf => active;
         public bool activeInHierarchy => active && !isAsset && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public GameObject gameObject => this;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name, params Type[] components)
         {
@@ -313,8 +309,6 @@ namespace UnityEngine
                 yield return new WaitForSeconds(repeatRate);
             }
         }
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class YieldInstruction { }

@@ -163,9 +163,9 @@ namespace TMPro
     using UnityEngine;
 
     [Flags]
-    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2 }
+    public enum FontStyles { Normal = 0, Bold = 1 }
 
-    public enum TextAlignmentOptions { Left, Center, Right }
+    public enum TextAlignmentOptions { Left, Center }
 
     public class TMP_Text : UnityEngine.UI.Graphic
     {
