@@ -156,6 +156,27 @@ public class ResetTabTests
         Assert.Empty(game.Rows("rooms", "id=eq.ROOM"));
         Assert.Equal(0, QuestionManager.GetTotalQuestions());
     }
+
+    [Fact]
+    public void AResetAsTheSceneFadesOutStillEndsInTheLobbyAndASceneAskedForAsItFadesInFollows()
+    {
+        using var game = new GameHarness();
+        LobbyData.RoomCode = "ROOM";
+        game.Post("rooms", "{\"id\":\"ROOM\",\"game_state\":\"round1_1\"}");
+        game.Load("RoundAnnouncement");
+        EngineHost.PressKey(KeyCode.DownArrow);
+        game.RunFor(0.7f);
+        EngineHost.PressKey(KeyCode.Return);
+        game.RunUntil(() => FadeTransition.Instance.fadeGroup.alpha > 0f, 10f, "затемнение перед GameRound");
+        EngineHost.PressKey(KeyCode.Return);
+        game.WaitForScene("Lobby", 10f);
+        Assert.Empty(game.Rows("rooms", "id=eq.ROOM"));
+        Assert.DoesNotContain("СЦЕНА: GameRound", game.Screen);
+
+        Assert.True(FadeTransition.Instance.fadeGroup.alpha > 0f);
+        FadeTransition.Instance.FadeToScene("Intro");
+        game.WaitForScene("Intro", 10f);
+    }
 }
 
 public class TestModeTests

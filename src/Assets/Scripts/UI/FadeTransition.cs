@@ -16,6 +16,7 @@ public class FadeTransition : MonoBehaviour
     public float fadeDuration = 0.5f;
 
     private bool isFading = false;
+    private string nextScene;
 
     void Awake()
     {
@@ -37,19 +38,26 @@ public class FadeTransition : MonoBehaviour
 
     public void FadeToScene(string sceneName)
     {
+        // Запрос во время перехода не теряется: на экране остаётся последняя запрошенная сцена
+        nextScene = sceneName;
         if (isFading) return;
-        StartCoroutine(FadeAndLoad(sceneName));
+        StartCoroutine(FadeAndLoad());
     }
 
-    IEnumerator FadeAndLoad(string sceneName)
+    IEnumerator FadeAndLoad()
     {
         isFading = true;
-        yield return Fade(0f, 1f);
+        while (nextScene != null)
+        {
+            yield return Fade(0f, 1f);
 
-        SceneManager.LoadScene(sceneName);
-        yield return null;
+            string sceneName = nextScene;
+            nextScene = null;
+            SceneManager.LoadScene(sceneName);
+            yield return null;
 
-        yield return Fade(1f, 0f);
+            yield return Fade(1f, 0f);
+        }
         isFading = false;
     }
 
