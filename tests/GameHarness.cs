@@ -23,20 +23,23 @@ using Xunit;
 public sealed class GameHarness : IDisposable
 {
     private readonly RestServer server;
+    private readonly HttpListener proxy;
     private readonly StringWriter screen = new StringWriter();
     private static readonly HttpClient http = new HttpClient();
 
     public string Rest { get; }
 
-    public GameHarness(bool withServer = true)
+    /// <param name="failOnce">picks one request that gets an HTTP 500 instead of reaching the stand-in</param>
+    public GameHarness(bool withServer = true, Func<HttpListenerRequest, bool> failOnce = null)
     {
         int port = FreePort();
         Rest = $"http://127.0.0.1:{port}/rest/v1";
         if (withServer)
         {
-            server = new RestServer(port);
+            server = new RestServer(failOnce == null ? port : FreePort());
             server.Start();
         }
+        if (failOnce != null) proxy = FailOnce(port, server.Port, failOnce);
         EngineHost.Reset();
         LobbyData.RoomCode = "";
         LobbyData.CurrentRound = 1;
@@ -50,7 +53,44 @@ public sealed class GameHarness : IDisposable
     public void Dispose()
     {
         EngineHost.Reset();
+        proxy?.Close();
         server?.Dispose();
+    }
+
+    private static HttpListener FailOnce(int port, int serverPort, Func<HttpListenerRequest, bool> pick)
+    {
+        var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        bool failed = false;
+        System.Threading.Tasks.Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = await listener.GetContextAsync(); }
+                catch (Exception) { return; }
+                HttpListenerRequest request = context.Request;
+                byte[] body;
+                if (!failed && pick(request))
+                {
+                    failed = true;
+                    context.Response.StatusCode = 500;
+                    body = Encoding.UTF8.GetBytes("{\"message\":\"test failure\"}");
+                }
+                else
+                {
+                    using var forward = new HttpRequestMessage(new HttpMethod(request.HttpMethod), $"http://127.0.0.1:{serverPort}{request.Url.PathAndQuery}");
+                    if (request.HasEntityBody) forward.Content = new StreamContent(request.InputStream);
+                    using HttpResponseMessage response = await http.SendAsync(forward);
+                    context.Response.StatusCode = (int)response.StatusCode;
+                    body = await response.Content.ReadAsByteArrayAsync();
+                }
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+            }
+        });
+        return listener;
     }
 
     public void Load(string scene, bool testMode = false)

@@ -1,5 +1,7 @@
+using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text.Json.Nodes;
 using UnityEngine;
 using Xunit;
@@ -10,9 +12,9 @@ public class GameRoundTests
     private const string Room = "ROOM";
     private static readonly (string id, string name)[] Players = { ("p1", "Аня"), ("p2", "Борис"), ("p3", "Вера") };
 
-    private static GameHarness InRoom(int round, params int[] scores)
+    private static GameHarness InRoom(int round, int[] scores, Func<HttpListenerRequest, bool> failOnce = null)
     {
-        var game = new GameHarness();
+        var game = new GameHarness(failOnce: failOnce);
         LobbyData.RoomCode = Room;
         LobbyData.CurrentRound = round;
         game.Post("rooms", "{\"id\":\"ROOM\",\"game_state\":\"round1_1\"}");
@@ -52,7 +54,7 @@ public class GameRoundTests
     [Fact]
     public void Round1PlayedFromThePhonesScoresAndGoesToTheScoreboard()
     {
-        using var game = InRoom(1, 0, 0, 0);
+        using var game = InRoom(1, new[] { 0, 0, 0 });
         game.Load("GameRound");
 
         // Аня угадывает правду, Борис и Вера голосуют за ложь Ани
@@ -78,14 +80,25 @@ public class GameRoundTests
 
         JsonNode stats = Assert.Single(game.Rows("round_stats", "room_id=eq.ROOM"));
         Assert.Equal(1, (int)stats["round_number"]);
-        Assert.Equal(new[] { ("Аня", 60, "Сто дней"), ("Борис", 50, "Луна"), ("Вера", 50, "Год") },
-            stats["player_data"].AsArray().Select(p => ((string)p["name"], (int)p["total_score"], (string)p["best_lie"])));
+        Assert.Equal(new[] { ("Аня", 60, 60, "Сто дней"), ("Борис", 50, 50, "Луна"), ("Вера", 50, 50, "Год") },
+            stats["player_data"].AsArray().Select(p => ((string)p["name"], (int)p["round_score"], (int)p["total_score"], (string)p["best_lie"])));
+    }
+
+    [Fact]
+    public void AScoreThatFailsToLoadIsReadAgainNotReplacedByTheNewPoints()
+    {
+        // первое чтение счёта Ани игрой (с ключом apikey) отвечает ошибкой
+        using var game = InRoom(1, new[] { 100, 0, 0 }, r => r.HttpMethod == "GET" && r.Headers["apikey"] != null && r.Url.Query.EndsWith("id=eq.p1"));
+        game.Load("GameRound");
+        PlaySubRound(game, 1, 1, new[] { "Сто дней", "Двести дней", "Год" }, new[] { "correct", "p1", "p1" });
+        game.RunUntil(() => game.Score("p1") == 140, 30f, "очки Ани: 100 + 20 + 2 × 10");
+        Assert.Contains("Ошибка получения игрока (попытка 1)", game.Screen);
     }
 
     [Fact]
     public void AfterRound3TheWinnerIsShownGameStatsSavedAndTheLobbyFollows()
     {
-        using var game = InRoom(3, 60, 50, 50);
+        using var game = InRoom(3, new[] { 60, 50, 50 });
         game.Post("round_stats", "{\"room_id\":\"ROOM\",\"round_number\":1,\"player_data\":[{\"name\":\"Аня\",\"best_lie\":\"Сто дней\",\"lie_votes\":2,\"total_score\":20},{\"name\":\"Вера\",\"best_lie\":\"Год\",\"lie_votes\":1,\"total_score\":10}]}");
         game.Post("round_stats", "{\"room_id\":\"ROOM\",\"round_number\":2,\"player_data\":[{\"name\":\"Аня\",\"best_lie\":\"Марс\",\"lie_votes\":0,\"total_score\":60},{\"name\":\"Борис\",\"best_lie\":\"Луна\",\"lie_votes\":1,\"total_score\":50},{\"name\":\"Вера\",\"best_lie\":\"Год\",\"lie_votes\":0,\"total_score\":50}]}");
         game.Load("GameRound");
@@ -109,7 +122,7 @@ public class GameRoundTests
     [Fact]
     public void ScoreboardAndWinnerShowTheLatestRoundsTotalsNotTheirSum()
     {
-        using var game = InRoom(2, 80, 30, 60);
+        using var game = InRoom(2, new[] { 80, 30, 60 });
         game.Post("round_stats", "{\"room_id\":\"ROOM\",\"round_number\":1,\"player_data\":[{\"name\":\"Аня\",\"best_lie\":\"Сто дней\",\"lie_votes\":2,\"total_score\":30},{\"name\":\"Борис\",\"best_lie\":\"(нет ответа)\",\"lie_votes\":0,\"total_score\":0},{\"name\":\"Вера\",\"best_lie\":\"Год\",\"lie_votes\":1,\"total_score\":20}]}");
         game.Post("round_stats", "{\"room_id\":\"ROOM\",\"round_number\":2,\"player_data\":[{\"name\":\"Аня\",\"best_lie\":\"Марс\",\"lie_votes\":0,\"total_score\":80},{\"name\":\"Борис\",\"best_lie\":\"Луна\",\"lie_votes\":1,\"total_score\":30},{\"name\":\"Вера\",\"best_lie\":\"Год\",\"lie_votes\":0,\"total_score\":60}]}");
         game.Load("Scoreboard");

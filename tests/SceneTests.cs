@@ -147,6 +147,7 @@ public class ResetTabTests
         EngineHost.PressKey(KeyCode.DownArrow);
         game.RunFor(0.7f);
         Assert.Equal("ResetTab", EventSystem.current.currentSelectedGameObject.name);
+        // Return ловят и кнопка (Submit), и сама вкладка: одно нажатие — одно действие, первое только показывает
         EngineHost.PressKey(KeyCode.Return);
         game.RunFor(0.1f);
         Assert.NotEmpty(game.Rows("rooms", "id=eq.ROOM"));

@@ -233,6 +233,7 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static float timeScale { get; set; } = 1f;
+        public static int frameCount => EngineHost.frameCount;
     }
 
     public enum KeyCode { None, Return = 13, Escape = 27, Space = 32, KeypadEnter = 271, UpArrow = 273, DownArrow = 274 }
@@ -246,7 +247,7 @@ namespace UnityEngine
         public static Vector3 mousePosition { get; set; }
 
         public static bool GetKeyDown(KeyCode key) => pressed.Contains(key);
-        public static bool GetMouseButtonDown(int button) => false;
+        public static bool GetMouseButtonUp(int button) => false;
 
         internal static void Press(KeyCode key)
         {

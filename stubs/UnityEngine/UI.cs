@@ -132,7 +132,18 @@ namespace UnityEngine.EventSystems
         void OnPointerExit(PointerEventData eventData);
     }
 
-    public class StandaloneInputModule : MonoBehaviour { }
+    public class StandaloneInputModule : MonoBehaviour
+    {
+        /// <summary>Submit (Return, keypad Enter, Space) clicks the selected Button, as Unity's module does.</summary>
+        private void Update()
+        {
+            EventSystem system = GetComponent<EventSystem>();
+            if (system == null || system != EventSystem.current || system.currentSelectedGameObject == null) return;
+            if (!Input.GetKeyDown(KeyCode.Return) && !Input.GetKeyDown(KeyCode.KeypadEnter) && !Input.GetKeyDown(KeyCode.Space)) return;
+            UI.Button button = system.currentSelectedGameObject.GetComponent<UI.Button>();
+            if (button != null && button.IsInteractable()) button.onClick.Invoke();
+        }
+    }
 
     public class EventSystem : MonoBehaviour
     {

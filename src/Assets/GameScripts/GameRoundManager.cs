@@ -1216,8 +1216,12 @@ public bool useRemoteQuestions = true; // Флаг использования у
         votingWarningPlayed = false;
         timerRunning = false;
 
-        playerScoresBeforeRound.Clear();
-        yield return StartCoroutine(LoadPlayerScoresFromSupabase());
+        // Очки до раунда — один раз, в начале первого подраунда
+        if (currentSubRound == 1)
+        {
+            playerScoresBeforeRound.Clear();
+            yield return StartCoroutine(LoadPlayerScoresFromSupabase());
+        }
 
         foreach (PlayerGameState player in playerStates.Values)
         {
@@ -3365,6 +3369,7 @@ public bool useRemoteQuestions = true; // Флаг использования у
             retryCount++;
             
             bool gotPlayer = false;
+            bool gotScore = false;
             int currentScore = 0;
             
             StartCoroutine(supabaseClient.Get<PlayerDataSupabase>("players",
@@ -3373,6 +3378,7 @@ public bool useRemoteQuestions = true; // Флаг использования у
                     if (playersData != null && playersData.Count > 0)
                     {
                         currentScore = playersData[0].score;
+                        gotScore = true;
                         gotPlayer = true;
                     }
                     else
@@ -3399,6 +3405,13 @@ public bool useRemoteQuestions = true; // Флаг использования у
                 Debug.LogError($"❌ Не удалось получить игрока {playerId}");
                 completed = true;
                 yield break;
+            }
+            
+            // Без текущего счёта не записываем: иначе сумма игрока заменится одними новыми очками
+            if (!gotScore)
+            {
+                yield return new WaitForSeconds(1f);
+                continue;
             }
             
             int newScore = currentScore + points;

@@ -39,6 +39,7 @@ public class ResetButtonController : MonoBehaviour, IPointerEnterHandler, IPoint
     private bool isHovered = false;
     private RectMask2D mask;
     private bool hasBeenShown = false;
+    private int lastClickFrame = -1;
 
     void Start()
     {
@@ -116,7 +117,7 @@ public class ResetButtonController : MonoBehaviour, IPointerEnterHandler, IPoint
 
     void Update()
     {
-        if (Input.GetMouseButtonDown(0))
+        if (Input.GetMouseButtonUp(0))
         {
             if (EventSystem.current != null)
             {
@@ -172,6 +173,10 @@ public class ResetButtonController : MonoBehaviour, IPointerEnterHandler, IPoint
     
     private void OnButtonClick()
     {
+        // Одно нажатие (клик мыши — по отпусканию, как у кнопки) ловят и onClick кнопки, и проверка ввода в Update: в одном кадре выполняем его один раз
+        if (lastClickFrame == Time.frameCount) return;
+        lastClickFrame = Time.frameCount;
+        
         if (!hasBeenShown || !isVisible)
         {
             ShowButton();
