@@ -1691,12 +1691,12 @@ public bool useRemoteQuestions = true; // Флаг использования у
             // Если ответ всё ещё не найден, но игрок отвечал на правильный ответ
             if (bestVoteCount <= 0)
             {
-                var correctAnswer = currentAnswers
+                var correctPlayerAnswer = currentAnswers
                     .FirstOrDefault(a => a.playerId == player.playerId && a.isCorrectAnswer);
                     
-                if (correctAnswer != null)
+                if (correctPlayerAnswer != null)
                 {
-                    bestLieText = correctAnswer.answerText;
+                    bestLieText = correctPlayerAnswer.answerText;
                     bestVoteCount = 0;
                 }
             }
@@ -2666,8 +2666,8 @@ public bool useRemoteQuestions = true; // Флаг использования у
                     float startY = -(rect.rect.height * 1.2f);
                     if (rows > 1)
                     {
-                        float totalFormatHeight = rows * badgeHeight + (rows - 1) * spacing;
-                        startY = -(rect.rect.height * 0.8f) - (totalFormatHeight - badgeHeight) / 2f;
+                        float totalRowsHeight = rows * badgeHeight + (rows - 1) * spacing;
+                        startY = -(rect.rect.height * 0.8f) - (totalRowsHeight - badgeHeight) / 2f;
                     }
 
                     int currentVoterIdx = 0;

@@ -261,14 +261,14 @@ public class ScoreboardManager : MonoBehaviour
             GameObject rowObj = Instantiate(playerRowPrefab, playersContainer);
             
             // Находим тексты
-            var tmpTexts = rowObj.transform.Find("PlaceText")?.GetComponent<TMP_Text>();
+            var placeText = rowObj.transform.Find("PlaceText")?.GetComponent<TMP_Text>();
             var nameText = rowObj.transform.Find("NameText")?.GetComponent<TMP_Text>();
             var scoreText = rowObj.transform.Find("ScoreText")?.GetComponent<TMP_Text>();
             var lieText = rowObj.GetComponentsInChildren<TMP_Text>().FirstOrDefault(t => t.gameObject.name == "LieText");
             var badgeImage = rowObj.transform.Find("LieBadge")?.GetComponent<Image>();
             
             // Заполняем данные
-            if (tmpTexts != null) tmpTexts.text = i switch
+            if (placeText != null) placeText.text = i switch
             {
                 0 => "🥇",
                 1 => "🥈",

@@ -82,10 +82,10 @@ public class SoftLightSpot : MonoBehaviour
         
         if (canvasRect != null)
         {
-            float bounds = canvasRect.rect.width / 2 - edgeOffset - spotSize / 2;
+            float boundsX = canvasRect.rect.width / 2 - edgeOffset - spotSize / 2;
             float boundsY = canvasRect.rect.height / 2 - edgeOffset - spotSize / 2;
             targetPosition = new Vector2(
-                Random.Range(-bounds, bounds),
+                Random.Range(-boundsX, boundsX),
                 Random.Range(-boundsY, boundsY)
             );
         }
