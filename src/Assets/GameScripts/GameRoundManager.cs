@@ -1108,7 +1108,7 @@ public bool useRemoteQuestions = true; // Флаг использования у
             }
             else
             {
-                UnityEngine.SceneManagement.SceneManager.LoadScene("Winner");
+                SceneManager.LoadScene("Winner");
             }
             
             yield break;
@@ -1172,7 +1172,7 @@ public bool useRemoteQuestions = true; // Флаг использования у
             
             if (string.IsNullOrEmpty(json)) return 0;
             
-            var match = System.Text.RegularExpressions.Regex.Match(json, @"""id""\s*:\s*(\d+)");
+            var match = Regex.Match(json, @"""id""\s*:\s*(\d+)");
             if (match.Success)
             {
                 return int.Parse(match.Groups[1].Value);
@@ -3015,19 +3015,18 @@ public bool useRemoteQuestions = true; // Флаг использования у
                         yield return new WaitForSeconds(0.3f);
                     }
 
-                    int answerDisplayVoteCount = answer.voteCount;
                     int totalConnectedPlayers = playerStates.Values.Count(p => !p.isDisconnected);
                     
                     if (voiceBank != null && voicePlayer != null)
                     {
-                        if (answerDisplayVoteCount == 0)
+                        if (answer.voteCount == 0)
                         {
                             if (!wasAllFooled && voiceBank.noOneGuessedVoices != null && voiceBank.noOneGuessedVoices.Length > 0)
                             {
                                 yield return voicePlayer.PlayRandom(voiceBank.noOneGuessedVoices);
                             }
                         }
-                        else if (answerDisplayVoteCount == totalConnectedPlayers)
+                        else if (answer.voteCount == totalConnectedPlayers)
                         {
                             if (voiceBank.manyGuessedVoices != null && voiceBank.manyGuessedVoices.Length > 0)
                             {

@@ -262,12 +262,10 @@ public class WinnerManager : MonoBehaviour
                         }
                     }
                     
-                    var topList = allAnswers
+                    result = allAnswers
                         .OrderByDescending(a => a.voteCount)
                         .Take(topAnswersCount)
                         .ToList();
-                    
-                    result = topList;
                 }
                 completed = true;
             },
