@@ -2344,9 +2344,6 @@ public bool useRemoteQuestions = true; // Флаг использования у
             Destroy(child.gameObject);
         }
 
-        Color grayColor;
-        ColorUtility.TryParseHtmlString("#52658C", out grayColor);
-        Color whiteColor = Color.white;
         Color disconnectedColor = new Color(0.6f, 0.1f, 0.1f, 1f);
         
         foreach (var player in playerStates.Values)
@@ -2364,11 +2361,11 @@ public bool useRemoteQuestions = true; // Флаг использования у
                 }
                 else if (votingTimerRunning && !isShowingVotes)
                 {
-                    playerText.color = player.hasVoted ? whiteColor : grayColor;
+                    playerText.color = player.hasVoted ? answeredPlayerColor : defaultPlayerColor;
                 }
                 else
                 {
-                    playerText.color = player.hasAnswered ? whiteColor : grayColor;
+                    playerText.color = player.hasAnswered ? answeredPlayerColor : defaultPlayerColor;
                 }
             }
         }
