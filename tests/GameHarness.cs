@@ -29,7 +29,7 @@ public sealed class GameHarness : IDisposable
 
     public string Rest { get; }
 
-    /// <param name="failOnce">picks one request that gets an HTTP 500 instead of reaching the stand-in</param>
+    /// <param name="failOnce">picks one request that reaches the stand-in but gets an HTTP 500 back</param>
     public GameHarness(bool withServer = true, Func<HttpListenerRequest, bool> failOnce = null)
     {
         int port = FreePort();
@@ -71,20 +71,16 @@ public sealed class GameHarness : IDisposable
                 try { context = await listener.GetContextAsync(); }
                 catch (Exception) { return; }
                 HttpListenerRequest request = context.Request;
-                byte[] body;
+                using var forward = new HttpRequestMessage(new HttpMethod(request.HttpMethod), $"http://127.0.0.1:{serverPort}{request.Url.PathAndQuery}");
+                if (request.HasEntityBody) forward.Content = new StreamContent(request.InputStream);
+                using HttpResponseMessage response = await http.SendAsync(forward);
+                context.Response.StatusCode = (int)response.StatusCode;
+                byte[] body = await response.Content.ReadAsByteArrayAsync();
                 if (!failed && pick(request))
                 {
                     failed = true;
                     context.Response.StatusCode = 500;
                     body = Encoding.UTF8.GetBytes("{\"message\":\"test failure\"}");
-                }
-                else
-                {
-                    using var forward = new HttpRequestMessage(new HttpMethod(request.HttpMethod), $"http://127.0.0.1:{serverPort}{request.Url.PathAndQuery}");
-                    if (request.HasEntityBody) forward.Content = new StreamContent(request.InputStream);
-                    using HttpResponseMessage response = await http.SendAsync(forward);
-                    context.Response.StatusCode = (int)response.StatusCode;
-                    body = await response.Content.ReadAsByteArrayAsync();
                 }
                 context.Response.OutputStream.Write(body, 0, body.Length);
                 context.Response.Close();

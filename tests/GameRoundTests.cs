@@ -35,7 +35,8 @@ public class GameRoundTests
 
         for (int i = 0; i < Players.Length; i++)
             game.Answer(roundId, Players[i].id, Players[i].name, answers[i] ?? (string)question["correctAnswer"]);
-        game.RunUntil(() => CountOf(game.Screen, "StatusText: ГОЛОСУЙТЕ!") == sub, 90f, "голосование " + sub);
+        // все ответили — голосование не ждёт конца таймера ответов (60 с)
+        game.RunUntil(() => CountOf(game.Screen, "StatusText: ГОЛОСУЙТЕ!") == sub, 45f, "голосование " + sub);
         var cards = EngineHost.Find("AnswersContainer").transform.Cast<Transform>()
             .Select(c => c.Find("AnswerText").GetComponent<TMPro.TMP_Text>().text).OrderBy(t => t);
         var expected = answers.Where(a => a != null).GroupBy(a => a.ToLower().Trim()).Select(g => g.First().ToUpper())
@@ -73,7 +74,7 @@ public class GameRoundTests
         game.RunUntil(() => Scores(game)[2] == 30, 40f, "очки");
         Assert.Equal(new[] { 40, 30, 30 }, Scores(game));
 
-        // Аня пишет правду: её карточки нет, ждём конца таймера
+        // Аня пишет правду: её карточки нет, но она ответила
         PlaySubRound(game, 1, 3, new[] { null, "Икс", "Игрек" }, new[] { "correct", "correct", "correct" });
         game.WaitForScene("Scoreboard", 60f);
         Assert.Equal(new[] { 60, 50, 50 }, Scores(game));
@@ -93,6 +94,20 @@ public class GameRoundTests
         PlaySubRound(game, 1, 1, new[] { "Сто дней", "Двести дней", "Год" }, new[] { "correct", "p1", "p1" });
         game.RunUntil(() => game.Score("p1") == 140, 30f, "очки Ани: 100 + 20 + 2 × 10");
         Assert.Contains("Ошибка получения игрока (попытка 1)", game.Screen);
+    }
+
+    [Fact]
+    public void ASubRoundWhoseIdFailsToComeBackFindsItAndNotThePreviousOne()
+    {
+        // второй вопрос раунда сохранён, но игра получает ошибку вместо его id
+        int roundPosts = 0;
+        using var game = InRoom(1, new[] { 0, 0, 0 }, r => r.HttpMethod == "POST" && r.Url.AbsolutePath.EndsWith("/rounds") && ++roundPosts == 2);
+        game.Load("GameRound");
+        PlaySubRound(game, 1, 1, new[] { "Сто дней", "Двести дней", "Год" }, new[] { "correct", "correct", "correct" });
+        int roundId = PlaySubRound(game, 1, 2, new[] { "Марс", "Луна", "Земля" }, new[] { "correct", "correct", "correct" });
+        game.RunUntil(() => game.Rows("answers", "round_id=eq." + roundId).Count(a => a["is_correct"] != null) == 3, 30f, "ответы сохранены");
+        game.RunUntil(() => Scores(game)[2] == 40, 40f, "очки за голоса второго вопроса");
+        Assert.Equal(new[] { 40, 40, 40 }, Scores(game));
     }
 
     [Fact]

@@ -197,6 +197,15 @@ public class TestModeTests
     }
 
     [Fact]
+    public void GameRoundShowsEachMadeUpAnswerOnce()
+    {
+        using var game = new GameHarness();
+        game.Load("GameRound", testMode: true);
+        game.WaitForScreen("StatusText: ГОЛОСУЙТЕ!", 150f);
+        Assert.Equal(5, EngineHost.Find("AnswersContainer").transform.childCount);
+    }
+
+    [Fact]
     public void SceneTestGoesOnToTheGameRound()
     {
         using var game = new GameHarness(withServer: false);

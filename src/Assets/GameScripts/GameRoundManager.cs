@@ -177,7 +177,7 @@ public bool useRemoteQuestions = true; // Флаг использования у
 
         DisplayPlayers();
 
-        int answersCount = playerAnswers.Count;
+        int answersCount = playerStates.Values.Count(p => p.hasAnswered);
         int connectedPlayersCount = playerStates.Values.Count(p => !p.isDisconnected);
         
         
@@ -1215,6 +1215,7 @@ public bool useRemoteQuestions = true; // Флаг использования у
         isRevealingAnswers = false;
         votingWarningPlayed = false;
         timerRunning = false;
+        currentRoundId = 0;
 
         // Очки до раунда — один раз, в начале первого подраунда
         if (currentSubRound == 1)
@@ -1299,6 +1300,7 @@ public bool useRemoteQuestions = true; // Флаг использования у
 
             if (useRemoteQuestions && remoteQuestionBank != null)
             {
+                currentQuestion = null;
                 yield return GetRemoteQuestion();
 
                 if (string.IsNullOrEmpty(currentQuestion))
@@ -1419,7 +1421,7 @@ public bool useRemoteQuestions = true; // Флаг использования у
                     forceCheckTimer = 0f;
                     int connectedPlayersCount = playerStates.Values.Count(p => !p.isDisconnected);
 
-                    if (playerAnswers.Count >= connectedPlayersCount && connectedPlayersCount > 0 && !allAnswersReceived)
+                    if (playerStates.Values.Count(p => p.hasAnswered) >= connectedPlayersCount && connectedPlayersCount > 0 && !allAnswersReceived)
                     {
                         allAnswersReceived = true;
                         timerRunning = false;
@@ -2031,13 +2033,10 @@ public bool useRemoteQuestions = true; // Флаг использования у
                 timer = 0f;
                 StopTimerTick();
 
+                // Ответы показывает корутина раунда (в тестовом режиме — после создания тестовых ответов)
                 if (!testMode)
                 {
                     StartCoroutine(UpdateGameState("showing_answers"));
-                }
-                else
-                {
-                    ShowAllAnswers();
                 }
             }
         }
@@ -2165,6 +2164,7 @@ public bool useRemoteQuestions = true; // Флаг использования у
     private IEnumerator MonitorAnswersFromSupabase()
     {
         if (testMode) yield break;
+        yield return StartCoroutine(EnsureRoundIdExists());
 
         while (!allAnswersReceived && timer > 0)
         {
