@@ -105,7 +105,7 @@ public class IntroManager : MonoBehaviour
             StartCoroutine(
                 supabase.Get<RoomData>("rooms", 
                     (rooms) => {
-                        if (rooms != null && rooms.Count > 0 && rooms[0].game_state == "round1_1" && !isSkipped)
+                        if (rooms != null && rooms.Count > 0 && rooms[0].game_state == "round1_1" && !isSkipped && !isTransitioning)
                         {
                             isSkipped = true;
                             
@@ -297,6 +297,7 @@ public class IntroManager : MonoBehaviour
             yield return new WaitForSeconds(logoAnimationDuration);
         }
         
+        isTransitioning = true;
         if (FadeTransition.Instance != null)
         {
             FadeTransition.Instance.FadeToScene("RoundAnnouncement");
