@@ -45,7 +45,7 @@ public class RulesTests
         using var game = new GameHarness(withServer: false);
         string file = Path.Combine(Path.GetTempPath(), $"questions-{Guid.NewGuid()}.json");
         File.WriteAllText(file, "{ \"questions\": [ { \"id\": 4, \"questionText\": \"Что значит \\\"факт\\\"?\", \"correctAnswer\": \"Правда\", \"hint\": \"\", \"questionVoice\": \"\", \"answerVoice\": \"\" },"
-            + " { \"id\": 5, \"questionText\": \"Второй, вопрос\", \"correctAnswer\": \"Да\" } ] }");
+            + " { \"id\": 5, \"questionText\": \"Второй, вопрос\", \"correctAnswer\": \"\\u0414\\u0430, C:\\\\new\" } ] }");
         try
         {
             var bank = ScriptableObject.CreateInstance<RemoteQuestionBank>();
@@ -53,7 +53,7 @@ public class RulesTests
             Assert.True(Load(game, bank));
             Assert.Equal(2, bank.Count);
             Assert.Equal((4, "Что значит \"факт\"?", "Правда"), (bank.GetQuestion(0).id, bank.GetQuestion(0).questionText, bank.GetQuestion(0).correctAnswer));
-            Assert.Equal("Второй, вопрос", bank.GetQuestion(1).questionText);
+            Assert.Equal(("Второй, вопрос", "Да, C:\\new"), (bank.GetQuestion(1).questionText, bank.GetQuestion(1).correctAnswer));
 
             var missing = ScriptableObject.CreateInstance<RemoteQuestionBank>();
             missing.questionsUrl = new Uri(file + ".missing").AbsoluteUri;

@@ -229,12 +229,7 @@ public class RemoteQuestionBank : ScriptableObject
     {
         if (string.IsNullOrEmpty(text)) return "";
         
-        return text
-            .Replace("\\\"", "\"")
-            .Replace("\\n", "\n")
-            .Replace("\\r", "\r")
-            .Replace("\\t", "\t")
-            .Replace("\\\\", "\\");
+        return System.Text.RegularExpressions.Regex.Unescape(text);
     }
     
     /// <summary>
