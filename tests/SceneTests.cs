@@ -159,6 +159,17 @@ public class ResetTabTests
     }
 
     [Fact]
+    public void TheTabShowsOnTheKeySetForIt()
+    {
+        using var game = new GameHarness(withServer: false);
+        game.Load("RoundAnnouncement");
+        EngineHost.FindAll<ResetButtonController>().Single().toggleKey = KeyCode.Space;
+        EngineHost.PressKey(KeyCode.Space);
+        game.RunFor(0.7f);
+        Assert.Equal("ResetTab", EventSystem.current.currentSelectedGameObject?.name);
+    }
+
+    [Fact]
     public void AResetAsTheSceneFadesOutStillEndsInTheLobbyAndASceneAskedForAsItFadesInFollows()
     {
         using var game = new GameHarness();

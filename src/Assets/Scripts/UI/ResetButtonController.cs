@@ -150,7 +150,7 @@ public class ResetButtonController : MonoBehaviour, IPointerEnterHandler, IPoint
         if (!isAnimating)
         {
            
-            if (Input.GetKeyDown(KeyCode.DownArrow) && !isVisible)
+            if (Input.GetKeyDown(toggleKey) && !isVisible)
             {
                 Toggle();
                 return;
