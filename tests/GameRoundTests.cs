@@ -146,6 +146,7 @@ public class GameRoundTests
 
         game.WaitForScreen("ScoreText", 20f);
         game.RunFor(1f);
+        Sprite spot = light.GetComponent<UnityEngine.UI.Image>().sprite;
         var rows = EngineHost.Find("PlayersContainer").transform.Cast<Transform>().Select(r =>
             (r.Find("NameText").GetComponent<TMPro.TMP_Text>().text, r.Find("ScoreText").GetComponent<TMPro.TMP_Text>().text, r.GetComponentsInChildren<TMPro.TMP_Text>().Single(t => t.name == "LieText").text));
         Assert.Equal(new[] { ("Аня", "80", "\"Сто дней\""), ("Вера", "60", "\"Год\""), ("Борис", "30", "\"Луна\"") }, rows);
@@ -154,6 +155,7 @@ public class GameRoundTests
         game.WaitForScene("RoundAnnouncement", 60f);
         game.RunFor(0.1f);
         Assert.Equal("РАУНД 3", game.Text("RoundNumberText"));
+        Assert.True(spot.texture == null && spot == null, "текстура и спрайт пятна уничтожены вместе со сценой");
 
         EngineHost.LoadFirstScene("Winner");
         game.WaitForScreen("WinnerScoreText", 20f);

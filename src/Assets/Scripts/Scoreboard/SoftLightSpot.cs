@@ -18,6 +18,7 @@ public class SoftLightSpot : MonoBehaviour
     private Vector2 currentDirection;
     private Vector2 targetPosition;
     private RectTransform canvasRect;
+    private Sprite spotSprite;
     
     void Start()
     {
@@ -70,7 +71,7 @@ public class SoftLightSpot : MonoBehaviour
         texture.SetPixels(pixels);
         texture.Apply();
         
-        Sprite spotSprite = Sprite.Create(texture, new Rect(0, 0, width, height), new Vector2(0.5f, 0.5f));
+        spotSprite = Sprite.Create(texture, new Rect(0, 0, width, height), new Vector2(0.5f, 0.5f));
         spotImage.sprite = spotSprite;
         spotImage.maskable = false;
     }
@@ -107,5 +108,15 @@ public class SoftLightSpot : MonoBehaviour
         
         float pulse = 0.9f + Mathf.Sin(Time.time * 2f) * 0.05f;
         spotImage.color = new Color(spotColor.r, spotColor.g, spotColor.b, spotIntensity * pulse);
+    }
+    
+    // Текстура и спрайт созданы в Start — уничтожаем их вместе с пятном
+    void OnDestroy()
+    {
+        if (spotSprite != null)
+        {
+            Destroy(spotSprite.texture);
+            Destroy(spotSprite);
+        }
     }
 }
