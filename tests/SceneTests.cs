@@ -78,6 +78,11 @@ public class LobbyTests
         var scales = Enumerable.Range(0, 80).Select(_ => { game.RunFor(0.05f); return logo.transform.localScale.x; }).ToList();
         Assert.All(scales, s => Assert.InRange(s, logo.minScale - 1e-4f, logo.maxScale + 1e-4f));
         Assert.True(scales.Max() - scales.Min() > (logo.maxScale - logo.minScale) / 2);
+
+        Material glow = logo.logoText.fontMaterial;
+        EngineHost.LoadFirstScene("Lobby");
+        game.RunFor(0.1f);
+        Assert.True(glow == null, "материал свечения уничтожен вместе с логотипом");
     }
 }
 

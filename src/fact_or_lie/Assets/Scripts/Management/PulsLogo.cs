@@ -55,12 +55,16 @@ public class PulsLogo : MonoBehaviour
         }
     }
     
-    // Восстановление материала при уничтожении
+    // Восстановление материала при уничтожении, созданный материал удаляем
     void OnDestroy()
     {
         if (logoText != null && originalMaterial != null)
         {
             logoText.fontMaterial = originalMaterial;
+        }
+        if (glowMaterial != null)
+        {
+            Destroy(glowMaterial);
         }
     }
 }
